@@ -28,7 +28,7 @@ public sealed class CyreViaApi : IDisposable
     /// The file stream is opened inside the retried action because a failed send leaves the stream
     /// consumed; each attempt needs a fresh one positioned at zero.
     /// </summary>
-    private async Task UploadDirectAsync(string serverUrl,string token,BackupFolder folder,string relativePath,FileInfo file,Action<long,long>? progress,CancellationToken cancellationToken){var query=Query(folder,relativePath,file);await RetryAsync(async()=>{await using var stream=new FileStream(file.FullName,FileMode.Open,FileAccess.Read,FileShare.ReadWrite|FileShare.Delete,1048576,true);using var content=new StreamContent(stream,1048576);content.Headers.ContentType=new("application/octet-stream");using var request=Authorized(HttpMethod.Post,BuildUri(serverUrl,"/api/backup/upload?"+query),token);request.Content=content;using var response=await _http.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,cancellationToken);await EnsureSuccessAsync(response,cancellationToken);progress?.Invoke(file.Length,file.Length);},cancellationToken);}
+    private async Task UploadDirectAsync(string serverUrl,string token,BackupFolder folder,string relativePath,FileInfo file,Action<long,long>? progress,CancellationToken cancellationToken){var query=Query(folder,relativePath,file);await RetryAsync(async()=>{using var stream=new FileStream(file.FullName,FileMode.Open,FileAccess.Read,FileShare.ReadWrite|FileShare.Delete,1048576,true);using var content=new StreamContent(stream,1048576);content.Headers.ContentType=new("application/octet-stream");using var request=Authorized(HttpMethod.Post,BuildUri(serverUrl,"/api/backup/upload?"+query),token);request.Content=content;using var response=await _http.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,cancellationToken);await EnsureSuccessAsync(response,cancellationToken);progress?.Invoke(file.Length,file.Length);},cancellationToken);}
     /// <summary>
     /// Chunk size is clamped to 1 MiB..32 MiB, so a 100 MiB file at the 32 MiB cap gives
     /// Ceiling(100/32) = 4 chunks, the last 4 MiB; checked throws OverflowException if the count
@@ -39,7 +39,7 @@ public sealed class CyreViaApi : IDisposable
       // The server reports which chunk indexes it already holds for this upload id, so an
       // interrupted upload resumes and only missing chunks are sent.
       using var statusRequest=Authorized(HttpMethod.Get,BuildUri(serverUrl,"/api/backup/upload-status?"+common),token);using var statusResponse=await _http.SendAsync(statusRequest,cancellationToken);var status=await ReadJsonAsync<UploadStatusResponse>(statusResponse,cancellationToken);var received=status.Received.ToHashSet();
-      await using var source=new FileStream(file.FullName,FileMode.Open,FileAccess.Read,FileShare.ReadWrite|FileShare.Delete,1048576,true);var buffer=new byte[chunkSize];
+      using var source=new FileStream(file.FullName,FileMode.Open,FileAccess.Read,FileShare.ReadWrite|FileShare.Delete,1048576,true);var buffer=new byte[chunkSize];
       for(var index=0;index<totalChunks;index++)
       { cancellationToken.ThrowIfCancellationRequested(); var offset=(long)index*chunkSize;var count=(int)Math.Min(chunkSize,file.Length-offset); if(received.Contains(index)){progress?.Invoke(offset+count,file.Length);continue;} source.Position=offset;await source.ReadExactlyAsync(buffer.AsMemory(0,count),cancellationToken);var bytes=buffer.AsSpan(0,count).ToArray();var chunkQuery=$"{common}&index={index}";
         // Each chunk is copied out of the shared buffer so a retry resends the same bytes even
@@ -64,11 +64,23 @@ public sealed class CyreViaApi : IDisposable
     /// A non-success response becomes an HttpRequestException carrying the JSON "error" field when
     /// present, else the raw body, else just the status code.
     /// </summary>
-    private static async Task EnsureSuccessAsync(HttpResponseMessage response,CancellationToken cancellationToken){if(response.IsSuccessStatusCode)return;var body=await response.Content.ReadAsStringAsync(cancellationToken);try{using var document=JsonDocument.Parse(body);if(document.RootElement.TryGetProperty("error",out var error))body=error.GetString()??body;}catch(JsonException){}throw new HttpRequestException(string.IsNullOrWhiteSpace(body)?$"HTTP {(int)response.StatusCode}":body,null,response.StatusCode);}
+    private static async Task EnsureSuccessAsync(HttpResponseMessage response,CancellationToken cancellationToken){if(response.IsSuccessStatusCode)return;var body=await response.Content.ReadAsStringAsync(cancellationToken);try{using var document=JsonDocument.Parse(body);if(document.RootElement.TryGetProperty("error",out var error))body=error.GetString()??body;}catch(JsonException){}throw new HttpRequestException(string.IsNullOrWhiteSpace(body)?$"HTTP {(int)response.StatusCode}":body){Data={["StatusCode"]=response.StatusCode}};}
     /// <summary>
     /// Makes at most 3 attempts with delays of 1 s then 2 s; only IO, HTTP and timeout or
     /// cancellation exceptions are retried, anything else propagates at once.
     /// </summary>
     private static async Task RetryAsync(Func<Task> action,CancellationToken cancellationToken){Exception? last=null;for(var attempt=0;attempt<3;attempt++){try{await action();return;}catch(Exception ex) when(ex is IOException or HttpRequestException or TaskCanceledException){last=ex;if(attempt==2)break;await Task.Delay(TimeSpan.FromSeconds(Math.Pow(2,attempt)),cancellationToken);}}throw last ?? new IOException("O envio falhou.");}
     public void Dispose()=>_http.Dispose();
+}
+
+/// <summary>
+/// net48's HttpRequestException has no StatusCode; EnsureSuccessAsync keeps it in Data, and this
+/// reads it back so callers can match on it as on current .NET.
+/// </summary>
+public static class HttpRequestExceptionStatus
+{
+    extension(HttpRequestException error)
+    {
+        public System.Net.HttpStatusCode? StatusCode => error.Data["StatusCode"] as System.Net.HttpStatusCode?;
+    }
 }

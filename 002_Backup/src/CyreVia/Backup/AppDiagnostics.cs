@@ -250,7 +250,7 @@ public sealed partial class AppDiagnostics : IDisposable
         var profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         if (!string.IsNullOrWhiteSpace(profile))
         {
-            sanitized = sanitized.Replace(profile, "%USERPROFILE%", StringComparison.OrdinalIgnoreCase);
+            sanitized = Regex.Replace(sanitized, Regex.Escape(profile), "%USERPROFILE%", RegexOptions.IgnoreCase);
         }
 
         sanitized = BearerPattern().Replace(sanitized, "Bearer [redacted]");
@@ -272,15 +272,15 @@ public sealed partial class AppDiagnostics : IDisposable
         _lifetime.Dispose();
     }
 
-    [GeneratedRegex("[^a-z0-9_.-]+")]
-    private static partial Regex EventNamePattern();
+    private static readonly Regex EventNamePatternRegex = new("[^a-z0-9_.-]+");
+    private static Regex EventNamePattern() => EventNamePatternRegex;
 
-    [GeneratedRegex("[^A-Za-z0-9-]+")]
-    private static partial Regex RunIdPattern();
+    private static readonly Regex RunIdPatternRegex = new("[^A-Za-z0-9-]+");
+    private static Regex RunIdPattern() => RunIdPatternRegex;
 
-    [GeneratedRegex(@"Bearer\s+[^\s]+", RegexOptions.IgnoreCase)]
-    private static partial Regex BearerPattern();
+    private static readonly Regex BearerPatternRegex = new(@"Bearer\s+[^\s]+", RegexOptions.IgnoreCase);
+    private static Regex BearerPattern() => BearerPatternRegex;
 
-    [GeneratedRegex(@"(https?://[^?\s]+)\?[^\s]+", RegexOptions.IgnoreCase)]
-    private static partial Regex UrlQueryPattern();
+    private static readonly Regex UrlQueryPatternRegex = new(@"(https?://[^?\s]+)\?[^\s]+", RegexOptions.IgnoreCase);
+    private static Regex UrlQueryPattern() => UrlQueryPatternRegex;
 }
