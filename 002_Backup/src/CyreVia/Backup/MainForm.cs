@@ -569,7 +569,7 @@ public sealed class MainForm : Form
         try
         {
             var current = _store.Read();
-            var registration = await _api.RegisterAsync(current.ServerUrl, username, password, deviceName, current.InstallId);
+            var registration = await _api.RegisterAsync(current.ServerUrl, username, password, deviceName, current.InstallId, CancellationToken.None);
             // Only the protected form of the token is written to the config. The password is
             // cleared from the box after success and is never stored.
             var protectedToken = _store.ProtectToken(registration.Token);
@@ -1036,7 +1036,6 @@ public sealed class MainForm : Form
         using var dialog = new FolderBrowserDialog
         {
             Description = "Escolhe a pasta que o CyreVia deve guardar automaticamente",
-            UseDescriptionForTitle = true,
             ShowNewFolderButton = false
         };
         return dialog.ShowDialog() == DialogResult.OK ? dialog.SelectedPath : null;
@@ -1059,8 +1058,10 @@ public sealed class MainForm : Form
 
     private void HideToTray()
     {
-        Hide();
+        // ShowInTaskbar recreates the window handle, and Mono maps a hidden form's new handle, so
+        // it changes before Hide.
         ShowInTaskbar = false;
+        Hide();
     }
 
     private void ExitApplication()
