@@ -24,7 +24,7 @@ public sealed partial class BackupEngine
         var token = cancellation.Token;
         int scanned = 0, skipped = 0, uploaded = 0, failed = 0;
         long bytesTotal = 0, bytesDone = 0;
-        var planned = new List<(BackupFolder Folder, FileInfo File, PlannedUpload Upload)>();
+        var planned = new List<(BackupFolder Folder, FileInfo File, string RelativePath, PlannedUpload Upload)>();
         var clock = new Stopwatch();
         BackupRunStatus Status(string message, bool running, string phase, long transferred)
         {
@@ -55,10 +55,11 @@ public sealed partial class BackupEngine
                 {
                     scanned++;
                     var signature = BackupRules.Signature(file);
-                    if (_manifest.Matches(BackupRules.ManifestKey(folder, BackupRules.RelativePath(folder, file)), signature))
+                    var relativePath = BackupRules.RelativePath(folder, file);
+                    if (_manifest.Matches(BackupRules.ManifestKey(folder, relativePath), signature))
                         skipped++;
                     else
-                        planned.Add((folder, file, new PlannedUpload(signature, file.Length)));
+                        planned.Add((folder, file, relativePath, new PlannedUpload(signature, file.Length)));
                     // Every file would flood the window with updates on large folders.
                     if (scanned % 50 == 0)
                         Publish(Status(scanning, true, BackupPhases.Scanning, 0));
@@ -69,10 +70,9 @@ public sealed partial class BackupEngine
             clock.Start();
             const string uploading = "A guardar as alterações no CyreVia…";
             Publish(Status(uploading, true, BackupPhases.Uploading, 0));
-            foreach (var (folder, file, upload) in planned)
+            foreach (var (folder, file, relativePath, upload) in planned)
             {
                 token.ThrowIfCancellationRequested();
-                var relativePath = BackupRules.RelativePath(folder, file);
                 try
                 {
                     await _api.UploadAsync(config.ServerUrl, apiToken, folder, file, server.DirectLimit, server.ChunkSize,
