@@ -28,11 +28,11 @@ public class BackupEngineTests
         Assert.Contains(app.Statuses, status => status.Phase == BackupPhases.Uploading && status.BytesTransferred == Big + 10 && status.BytesTotal == Big + 10);
         Assert.NotNull(app.Store.Read().LastRunUtc);
 
-        app.Server.Requests.Clear();
+        var earlier = app.Server.Requests.Count;
         await app.Engine.RunNowAsync();
 
         Assert.Equal((BackupPhases.Completed, 2, 0, 2), (app.Last.Phase, app.Last.Total, app.Last.Uploaded, app.Last.Skipped));
-        Assert.DoesNotContain(app.Server.Requests, request => request.StartsWith("/api/backup/upload"));
+        Assert.DoesNotContain(app.Server.Requests.Skip(earlier), request => request.StartsWith("/api/backup/upload"));
     }
 
     [Fact]

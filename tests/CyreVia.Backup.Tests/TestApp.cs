@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -15,10 +16,13 @@ internal sealed class FakeServer : HttpMessageHandler
 {
     private readonly object _gate = new();
     public long DirectLimit { get; set; } = 1024;
-    public Dictionary<string, byte[]> Files { get; } = [];
+    public ConcurrentDictionary<string, byte[]> Files { get; } = new();
     public Dictionary<string, SortedDictionary<int, byte[]>> Chunks { get; } = [];
-    public List<string> Requests { get; } = [];
-    public List<string> LogMessages { get; } = [];
+    private readonly List<string> _requests = [];
+    private readonly List<string> _logMessages = [];
+    /// <summary>Copies, since the diagnostics sender may call the server while a test reads.</summary>
+    public List<string> Requests { get { lock (_gate) return [.. _requests]; } }
+    public List<string> LogMessages { get { lock (_gate) return [.. _logMessages]; } }
     /// <summary>Runs first on every request; a status it returns is the answer.</summary>
     public Func<string, Dictionary<string, string>, HttpStatusCode?> Intercept { get; set; } = (_, _) => null;
 
@@ -30,7 +34,7 @@ internal sealed class FakeServer : HttpMessageHandler
         var body = request.Content is null ? [] : await request.Content.ReadAsByteArrayAsync();
         lock (_gate)
         {
-            Requests.Add(path + (query.TryGetValue("relative_path", out var file) ? " " + file : "") + (query.TryGetValue("index", out var index) ? "#" + index : ""));
+            _requests.Add(path + (query.TryGetValue("relative_path", out var file) ? " " + file : "") + (query.TryGetValue("index", out var index) ? "#" + index : ""));
             if (Intercept(path, query) is { } status)
                 return Json(new { error = "recusado" }, status);
             var name = query.ContainsKey("root") ? query["root"] + "/" + query["relative_path"] : "";
@@ -55,7 +59,7 @@ internal sealed class FakeServer : HttpMessageHandler
                     return Json(new { ok = true });
                 case "/api/backup/logs":
                     foreach (var item in JsonDocument.Parse(body).RootElement.GetProperty("events").EnumerateArray())
-                        LogMessages.Add(item.GetProperty("event").GetString() + ": " + item.GetProperty("message").GetString());
+                        _logMessages.Add(item.GetProperty("event").GetString() + ": " + item.GetProperty("message").GetString());
                     return Json(new { ok = true });
                 default:
                     return Json(new { error = "not found" }, HttpStatusCode.NotFound);
