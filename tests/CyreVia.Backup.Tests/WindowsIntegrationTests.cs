@@ -1,4 +1,5 @@
 using System.Windows.Forms;
+using CyreVia.Backup.Core;
 using Microsoft.Win32;
 
 namespace CyreVia.Backup.Tests;
@@ -82,6 +83,25 @@ public class WindowsIntegrationTests
         Assert.Equal("", Field("Password").Text);
         Assert.True(app.Server.Files.ContainsKey("Docs/a.txt"));
         StartupManager.SetEnabled(false);
+    }
+
+    [Fact]
+    public void TheCustomIntervalChosenFromAPresetStaysSelectedAndSavesItsMinutes()
+    {
+        using var app = new TestApp();
+        app.Store.Update(config => (config.ScheduleMode, config.IntervalMinutes) = (BackupSchedule.Interval, 15));
+        using var form = new MainForm(app.Store, app.Api, app.Engine, app.Diagnostics, false);
+        form.Show();
+        var schedule = Descendants(form).OfType<ComboBox>().Single();
+        Assert.Equal("De 15 em 15 minutos", schedule.Text);
+
+        schedule.SelectedIndex = schedule.Items.Count - 1;
+        Assert.Equal("Intervalo personalizado…", schedule.Text);
+        Descendants(form).OfType<NumericUpDown>().Single().Value = 45;
+
+        var config = app.Store.Read();
+        Assert.Equal((BackupSchedule.Interval, 45), (config.ScheduleMode, config.IntervalMinutes));
+        Assert.Equal("Intervalo personalizado…", schedule.Text);
     }
 
     private static IEnumerable<Control> Descendants(Control parent) =>

@@ -302,6 +302,7 @@ public sealed class MainForm : Form
         _scheduleSelect.SelectedIndexChanged += (_, _) => ChangeScheduleSetting();
         schedule.Controls.Add(_scheduleSelect);
         _customIntervalRow.AutoSize = true;
+        _customIntervalRow.AutoSizeMode = AutoSizeMode.GrowAndShrink;
         _customIntervalRow.FlowDirection = FlowDirection.LeftToRight;
         _customIntervalRow.WrapContents = false;
         _customIntervalRow.Location = new Point(25, 88);
@@ -635,8 +636,10 @@ public sealed class MainForm : Form
         var mode = BackupSchedule.NormalizeMode(config.ScheduleMode);
         var minutes = BackupSchedule.NormalizeIntervalMinutes(config.IntervalMinutes);
         // Interval presets match on both mode and minutes. Manual and startup match on mode alone.
-        // An interval length with no preset, such as 45, falls through to the custom choice.
-        var currentChoice = ScheduleChoices.FirstOrDefault(choice =>
+        // An interval length with no preset, such as 45, falls through to the custom choice, and
+        // so does any interval while the custom choice is selected, so its minutes can be set.
+        var keepCustom = mode == "interval" && _scheduleSelect.SelectedItem is ScheduleChoice { Custom: true };
+        var currentChoice = keepCustom ? null : ScheduleChoices.FirstOrDefault(choice =>
             choice.Mode == mode && (choice.Mode != "interval" || choice.Minutes == minutes));
         currentChoice ??= ScheduleChoices.Single(choice => choice.Custom);
         // The numeric box is set before the selection so that, when the custom choice is selected,
