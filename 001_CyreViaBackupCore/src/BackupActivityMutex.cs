@@ -4,7 +4,7 @@ namespace CyreVia.Backup.Core;
 public static class BackupActivityMutex
 {
     /// <summary>Canonical global mutex name shared by every runtime that must honour the invariant.</summary>
-    public const string Name = "Global-CyreViaBackupActive";
+    public const string Name = @"Global\CyreViaBackupActive";
 
     /// <summary>
     /// Executes the operation while holding a process-wide mutual exclusion lock. The lock is acquired and

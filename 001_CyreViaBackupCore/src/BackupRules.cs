@@ -23,8 +23,10 @@ public static class BackupRules
         }
 
         // Trailing separators are trimmed so the equality and prefix checks against the profile
-        // and app-data paths line up.
-        var root = Path.GetFullPath(folder.Path).TrimEnd(Path.DirectorySeparatorChar);
+        // and app-data paths line up. A drive root keeps its separator: a bare drive letter names
+        // the drive's current directory.
+        var fullPath = Path.GetFullPath(folder.Path);
+        var root = fullPath == Path.GetPathRoot(fullPath) ? fullPath : fullPath.TrimEnd(Path.DirectorySeparatorChar);
         var userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile).TrimEnd(Path.DirectorySeparatorChar);
         var appData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CyreVia", "Backup")
             .TrimEnd(Path.DirectorySeparatorChar);

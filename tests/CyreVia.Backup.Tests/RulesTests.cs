@@ -46,6 +46,8 @@ public class RulesTests
 
             Assert.Equal(["home/CyreVia/Backup2/kept.txt", "keep.txt", "sub/keep.txt"], found);
             Assert.Empty(BackupRules.EnumerateFiles(new BackupFolder { Path = root, Enabled = false }));
+            // A drive root is walked from the root itself, not from a bare drive letter or an empty path.
+            Assert.NotNull(BackupRules.EnumerateFiles(new BackupFolder { Path = Path.GetPathRoot(root)! }).FirstOrDefault());
             Assert.Throws<InvalidOperationException>(() => BackupRules.RelativePath(new BackupFolder { Path = Path.Combine(root, "sub") }, new FileInfo(Path.Combine(root, "keep.txt"))));
         }
         finally
