@@ -80,7 +80,7 @@ public sealed class UploadStatusResponse
 /// A null Eta means unknown, matching what BackupProgress returns for very low speeds.
 /// </summary>
 public sealed record BackupRunStatus(string Message, bool Running, int Total = 0, int Uploaded = 0, int Skipped = 0, int Failed = 0,
-    int Scanned = 0, string Phase = "idle", string RunId = "", int PlannedUploads = 0,
+    int Scanned = 0, string Phase = BackupPhases.Idle, string RunId = "", int PlannedUploads = 0,
     long BytesTransferred = 0, long BytesTotal = 0, double BytesPerSecond = 0, TimeSpan? Eta = null);
 
 public sealed class ClientDiagnosticEvent

@@ -22,7 +22,7 @@ public sealed partial class BackupEngine : IDisposable
     private Task _activeRunTask = Task.CompletedTask;
     private DateTimeOffset? _lastAttemptUtc;
     private bool _shutdownAfterRun;
-    private BackupRunStatus _currentStatus = new("Pronto", false, 0, 0, 0, 0, 0, "idle");
+    private BackupRunStatus _currentStatus = new("Pronto", false, 0, 0, 0, 0, 0, BackupPhases.Idle);
 
     public BackupEngine(ConfigStore store, CyreViaApi api, AppDiagnostics diagnostics, bool launchedWithWindows)
     {
@@ -110,7 +110,7 @@ public sealed partial class BackupEngine : IDisposable
             var runId = Guid.NewGuid().ToString("N")[..12];
             // Published before the task is created, so listeners see "preparing" before any
             // progress from the run.
-            PublishLocked(new BackupRunStatus("A preparar o backup…", true, 0, 0, 0, 0, 0, "preparing", RunId: runId));
+            PublishLocked(new BackupRunStatus("A preparar o backup…", true, 0, 0, 0, 0, 0, BackupPhases.Preparing, RunId: runId));
             _activeRunTask = BackupActivityMutex.RunAsync(() => RunOnceAsync(trigger, runId, _lifetime.Token));
             return _activeRunTask;
         }
@@ -142,7 +142,7 @@ public sealed partial class BackupEngine : IDisposable
         catch (Exception error)
         {
             _diagnostics.Report("error", "scheduler_failed", "The backup scheduler stopped unexpectedly.", error);
-            Publish(new BackupRunStatus("O agendamento encontrou um erro. O botão manual continua disponível.", false, 0, 0, 0, 1, 0, "failed"));
+            Publish(new BackupRunStatus("O agendamento encontrou um erro. O botão manual continua disponível.", false, 0, 0, 0, 1, 0, BackupPhases.Failed));
         }
     }
 

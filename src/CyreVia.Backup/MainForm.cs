@@ -308,8 +308,8 @@ public sealed class MainForm : Form
         _customIntervalRow.Location = new Point(25, 88);
         var before = new Label { Text = "A cada", AutoSize = true, Margin = new Padding(0, 8, 6, 0) };
         _customIntervalMinutes.Minimum = 1;
-        _customIntervalMinutes.Maximum = 10_080;
-        _customIntervalMinutes.Value = 15;
+        _customIntervalMinutes.Maximum = BackupSchedule.MaximumIntervalMinutes;
+        _customIntervalMinutes.Value = BackupSchedule.DefaultIntervalMinutes;
         _customIntervalMinutes.Width = 90;
         _customIntervalMinutes.ValueChanged += (_, _) => ChangeScheduleSetting();
         var after = new Label { Text = "minutos", AutoSize = true, Margin = new Padding(6, 8, 0, 0) };
@@ -638,9 +638,9 @@ public sealed class MainForm : Form
         // Interval presets match on both mode and minutes. Manual and startup match on mode alone.
         // An interval length with no preset, such as 45, falls through to the custom choice, and
         // so does any interval while the custom choice is selected, so its minutes can be set.
-        var keepCustom = mode == "interval" && _scheduleSelect.SelectedItem is ScheduleChoice { Custom: true };
+        var keepCustom = mode == BackupSchedule.Interval && _scheduleSelect.SelectedItem is ScheduleChoice { Custom: true };
         var currentChoice = keepCustom ? null : ScheduleChoices.FirstOrDefault(choice =>
-            choice.Mode == mode && (choice.Mode != "interval" || choice.Minutes == minutes));
+            choice.Mode == mode && (choice.Mode != BackupSchedule.Interval || choice.Minutes == minutes));
         currentChoice ??= ScheduleChoices.Single(choice => choice.Custom);
         // The numeric box is set before the selection so that, when the custom choice is selected,
         // it already shows the stored minutes.
@@ -650,7 +650,7 @@ public sealed class MainForm : Form
         _startWithWindows.Checked = config.StartWithWindows;
         // Startup mode needs Windows startup on, so the checkbox is locked while that mode is
         // active.
-        _startWithWindows.Enabled = mode != "startup";
+        _startWithWindows.Enabled = mode != BackupSchedule.Startup;
         _pauseButton.Text = config.Paused ? "Retomar" : "Pausar";
         _trayPause.Text = config.Paused ? "Retomar backup" : "Pausar backup";
         // The paused text applies only when no run is active. A running backup keeps its live
@@ -664,7 +664,7 @@ public sealed class MainForm : Form
             _progress.Style = ProgressBarStyle.Continuous;
             _progress.Value = 0;
         }
-        else if (_engine.CurrentStatus.Phase == "idle")
+        else if (_engine.CurrentStatus.Phase == BackupPhases.Idle)
         {
             _statusLabel.Text = "Pronto para proteger os teus ficheiros";
             _statusLabel.ForeColor = Accent;
@@ -701,9 +701,9 @@ public sealed class MainForm : Form
                 BeginInvoke(() =>
                 {
                     _statusLabel.Text = status.Message;
-                    _statusLabel.ForeColor = status.Phase == "failed" || (!status.Running && status.Failed > 0) ? Warning : Accent;
+                    _statusLabel.ForeColor = status.Phase == BackupPhases.Failed || (!status.Running && status.Failed > 0) ? Warning : Accent;
                     _runButton.Enabled = !status.Running;
-                    if (status.Running && status.Phase == "uploading")
+                    if (status.Running && status.Phase == BackupPhases.Uploading)
                     {
                         // A total of zero or less shows 100% rather than dividing by zero.
                         // Otherwise the percentage is integer arithmetic, clamped to 0..100 for
@@ -732,7 +732,7 @@ public sealed class MainForm : Form
                             ? "Nenhuma execução ativa"
                             : $"{status.Scanned:N0} analisados  ·  {status.Uploaded:N0} enviados  ·  {status.Skipped:N0} sem alterações  ·  {status.Failed:N0} com erro";
                         _progress.Style = ProgressBarStyle.Continuous;
-                        _progress.Value = status.Phase == "completed" ? 100 : 0;
+                        _progress.Value = status.Phase == BackupPhases.Completed ? 100 : 0;
                     }
                     var trayText = "CyreVia Backup - " + status.Message;
                     // A tray tooltip is capped at 63 characters and longer text throws, so the
@@ -756,9 +756,9 @@ public sealed class MainForm : Form
             else
             {
                 _statusLabel.Text = status.Message;
-                _statusLabel.ForeColor = status.Phase == "failed" || (!status.Running && status.Failed > 0) ? Warning : Accent;
+                _statusLabel.ForeColor = status.Phase == BackupPhases.Failed || (!status.Running && status.Failed > 0) ? Warning : Accent;
                 _runButton.Enabled = !status.Running;
-                if (status.Running && status.Phase == "uploading")
+                if (status.Running && status.Phase == BackupPhases.Uploading)
                 {
                     // Same percentage rule as the dispatched branch: a total of zero or less shows
                     // 100%, otherwise the value is clamped to 0..100. For example, 300 of 1,200
@@ -786,7 +786,7 @@ public sealed class MainForm : Form
                         ? "Nenhuma execução ativa"
                             : $"{status.Scanned:N0} analisados  ·  {status.Uploaded:N0} enviados  ·  {status.Skipped:N0} sem alterações  ·  {status.Failed:N0} com erro";
                     _progress.Style = ProgressBarStyle.Continuous;
-                    _progress.Value = status.Phase == "completed" ? 100 : 0;
+                    _progress.Value = status.Phase == BackupPhases.Completed ? 100 : 0;
                 }
                 var trayText = "CyreVia Backup - " + status.Message;
                 // Same 63-character cap as the dispatched branch; a longer tray tooltip would
@@ -888,7 +888,7 @@ public sealed class MainForm : Form
         // Minutes come from the numeric box for the custom choice, or from the preset, with at
         // least 1. Manual and startup modes keep the stored interval, so switching back to an
         // interval restores it.
-        var minutes = choice.Mode == "interval"
+        var minutes = choice.Mode == BackupSchedule.Interval
             ? choice.Custom ? (int)_customIntervalMinutes.Value : Math.Max(1, choice.Minutes)
             : BackupSchedule.NormalizeIntervalMinutes(_store.Read().IntervalMinutes);
         // The hint and custom row update even while controls are being loaded. Only the store
@@ -903,7 +903,7 @@ public sealed class MainForm : Form
         {
             // Startup mode turns on Windows startup first. If that throws, the mode is not saved
             // and the controls are reloaded from the store.
-            var forceStartup = choice.Mode == "startup";
+            var forceStartup = choice.Mode == BackupSchedule.Startup;
             if (forceStartup)
             {
                 StartupManager.SetEnabled(true);
@@ -935,9 +935,9 @@ public sealed class MainForm : Form
         _scheduleHint.Top = choice.Custom ? 125 : 98;
         _scheduleHint.Text = choice.Mode switch
         {
-            "manual" =>
+            BackupSchedule.Manual =>
                 "Só faz backup quando carregares em “Fazer backup agora”, na janela ou junto ao relógio.",
-            "startup" =>
+            BackupSchedule.Startup =>
                 "Faz um backup uma vez quando iniciares sessão no Windows. O arranque automático fica ligado.",
             _ when choice.Custom =>
                 $"Faz backup a cada {minutes} minutos enquanto o programa estiver aberto em segundo plano.",
@@ -1011,7 +1011,7 @@ public sealed class MainForm : Form
             });
             // A backup starts straight after adding a folder only in interval mode. Manual and
             // startup modes wait for their normal trigger.
-            runAutomatically = BackupSchedule.NormalizeMode(config.ScheduleMode) == "interval";
+            runAutomatically = BackupSchedule.NormalizeMode(config.ScheduleMode) == BackupSchedule.Interval;
         });
         _diagnostics.Report("info", "protected_folder_added", "A protected folder was added.");
         LoadConfigurationIntoControls();
@@ -1251,15 +1251,15 @@ public sealed class MainForm : Form
 
     private static readonly ScheduleChoice[] ScheduleChoices =
     [
-        new("Só quando carregar no botão", "manual"),
-        new("Ao iniciar o Windows", "startup"),
-        new("De 15 em 15 minutos", "interval", 15, Description: "de 15 em 15 minutos"),
-        new("De 30 em 30 minutos", "interval", 30, Description: "de 30 em 30 minutos"),
-        new("De hora a hora", "interval", 60, Description: "de hora a hora"),
-        new("De 3 em 3 horas", "interval", 180, Description: "de 3 em 3 horas"),
-        new("De 6 em 6 horas", "interval", 360, Description: "de 6 em 6 horas"),
-        new("De 12 em 12 horas", "interval", 720, Description: "de 12 em 12 horas"),
-        new("Uma vez por dia", "interval", 1440, Description: "uma vez por dia"),
-        new("Intervalo personalizado…", "interval", Custom: true)
+        new("Só quando carregar no botão", BackupSchedule.Manual),
+        new("Ao iniciar o Windows", BackupSchedule.Startup),
+        new("De 15 em 15 minutos", BackupSchedule.Interval, 15, Description: "de 15 em 15 minutos"),
+        new("De 30 em 30 minutos", BackupSchedule.Interval, 30, Description: "de 30 em 30 minutos"),
+        new("De hora a hora", BackupSchedule.Interval, 60, Description: "de hora a hora"),
+        new("De 3 em 3 horas", BackupSchedule.Interval, 180, Description: "de 3 em 3 horas"),
+        new("De 6 em 6 horas", BackupSchedule.Interval, 360, Description: "de 6 em 6 horas"),
+        new("De 12 em 12 horas", BackupSchedule.Interval, 720, Description: "de 12 em 12 horas"),
+        new("Uma vez por dia", BackupSchedule.Interval, 1440, Description: "uma vez por dia"),
+        new("Intervalo personalizado…", BackupSchedule.Interval, Custom: true)
     ];
 }
