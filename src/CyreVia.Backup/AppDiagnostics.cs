@@ -11,7 +11,7 @@ using CyreVia.Backup.Core;
 namespace CyreVia.Backup;
 
 [SupportedOSPlatform("windows")]
-public sealed partial class AppDiagnostics : IDisposable
+public sealed class AppDiagnostics : IDisposable
 {
     private const int MaximumPendingEvents = 250;
     private const int BatchSize = 20;
@@ -234,13 +234,13 @@ public sealed partial class AppDiagnostics : IDisposable
 
     private static string NormalizeEventName(string value)
     {
-        var normalized = EventNamePattern().Replace(value.ToLowerInvariant(), "_").Trim('_');
+        var normalized = EventNamePattern.Replace(value.ToLowerInvariant(), "_").Trim('_');
         return string.IsNullOrWhiteSpace(normalized) ? "app_event" : normalized[..Math.Min(64, normalized.Length)];
     }
 
     private static string NormalizeRunId(string value)
     {
-        var sanitized = RunIdPattern().Replace(value, string.Empty);
+        var sanitized = RunIdPattern.Replace(value, string.Empty);
         return sanitized[..Math.Min(64, sanitized.Length)];
     }
 
@@ -253,8 +253,8 @@ public sealed partial class AppDiagnostics : IDisposable
             sanitized = Regex.Replace(sanitized, Regex.Escape(profile), "%USERPROFILE%", RegexOptions.IgnoreCase);
         }
 
-        sanitized = BearerPattern().Replace(sanitized, "Bearer [redacted]");
-        sanitized = UrlQueryPattern().Replace(sanitized, "$1");
+        sanitized = BearerPattern.Replace(sanitized, "Bearer [redacted]");
+        sanitized = UrlQueryPattern.Replace(sanitized, "$1");
         return sanitized[..Math.Min(500, sanitized.Length)];
     }
 
@@ -272,15 +272,11 @@ public sealed partial class AppDiagnostics : IDisposable
         _lifetime.Dispose();
     }
 
-    private static readonly Regex EventNamePatternRegex = new("[^a-z0-9_.-]+");
-    private static Regex EventNamePattern() => EventNamePatternRegex;
+    private static readonly Regex EventNamePattern = new("[^a-z0-9_.-]+");
 
-    private static readonly Regex RunIdPatternRegex = new("[^A-Za-z0-9-]+");
-    private static Regex RunIdPattern() => RunIdPatternRegex;
+    private static readonly Regex RunIdPattern = new("[^A-Za-z0-9-]+");
 
-    private static readonly Regex BearerPatternRegex = new(@"Bearer\s+[^\s]+", RegexOptions.IgnoreCase);
-    private static Regex BearerPattern() => BearerPatternRegex;
+    private static readonly Regex BearerPattern = new(@"Bearer\s+[^\s]+", RegexOptions.IgnoreCase);
 
-    private static readonly Regex UrlQueryPatternRegex = new(@"(https?://[^?\s]+)\?[^\s]+", RegexOptions.IgnoreCase);
-    private static Regex UrlQueryPattern() => UrlQueryPatternRegex;
+    private static readonly Regex UrlQueryPattern = new(@"(https?://[^?\s]+)\?[^\s]+", RegexOptions.IgnoreCase);
 }
